@@ -29,7 +29,7 @@ namespace TalsaLio.FeatureReceivers {
                 RootWeb = Site.RootWeb;
 
                 DeleteListTemplateIfExist("TimerJobSchedule");
-                AddListTemplateToGallery(@"C:\Program Files\Common Files\Microsoft Shared\web server extensions\12\TEMPLATE\FEATURES\TalriRia\TimerJobSchedule.stp");
+                AddListTemplateToGallery(SPUtility.GetGenericSetupPath(@"TEMPLATE\FEATURES\TalriRia\TimerJobSchedule.stp"));
 
                 //Create TimerJobSchedule list
                 try
