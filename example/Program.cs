@@ -1,7 +1,10 @@
 // Plays SharePoint's part for the feature, and no more: a web application with one site
-// collection, on which the feature is activated and deactivated as SharePoint does it.
+// collection, on which the feature is activated and deactivated as SharePoint does it, and
+// the timer service's next tick over the web application's jobs, given a schedule to run.
 using System;
+using System.IO;
 using System.Reflection;
+using System.Text.Json;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -16,6 +19,12 @@ namespace Example
             SPSite site = CreateSite();
             Activate(site);
             Print(site);
+            if (args.Length > 0)
+            {
+                AddEntries(site, File.ReadAllText(args[0]));
+                RunJobs(site.WebApplication);
+                PrintEntries(site);
+            }
             Deactivate(site);
             Print(site);
         }
@@ -52,6 +61,43 @@ namespace Example
 
         #endregion
 
+        #region Timer
+
+        // Each entry of the JSON array, its fields as they are entered in the TimerJobSchedule list
+        public static void AddEntries(SPSite site, string schedule)
+        {
+            SPList list = site.RootWeb.Lists["TimerJobSchedule"];
+            foreach (JsonElement entry in JsonDocument.Parse(schedule).RootElement.EnumerateArray())
+            {
+                SPListItem item = list.Items.Add();
+                foreach (JsonProperty field in entry.EnumerateObject())
+                {
+                    item[field.Name] = field.Value.ToString();
+                }
+                item.SystemUpdate();
+            }
+        }
+
+        // The timer service's next tick: each job of the web application runs once
+        public static void RunJobs(SPWebApplication webApplication)
+        {
+            foreach (SPJobDefinition job in webApplication.JobDefinitions)
+            {
+                job.Execute(Guid.Empty);
+            }
+        }
+
+        #endregion
+
+        public static void PrintEntries(SPSite site)
+        {
+            foreach (SPListItem item in site.RootWeb.Lists["TimerJobSchedule"].Items)
+            {
+                Console.WriteLine("Entry: {0}, last run {1}, run at next opportunity {2}", item.Title, item["LastRunDateTime"], item["RunAtNextOpportunity"]);
+            }
+            Console.WriteLine();
+        }
+
         public static void Print(SPSite site)
         {
             foreach (SPList list in site.RootWeb.Lists)
@@ -67,6 +113,22 @@ namespace Example
                 Console.WriteLine("Job: {0} ({1}), every {2} minutes", job.Name, job.Title, ((SPMinuteSchedule)job.Schedule).Interval);
             }
             Console.WriteLine();
+        }
+    }
+
+    // A job for schedule.json to start: it says that it was started, and for whom
+    public class Greeter
+    {
+        private readonly string name;
+
+        public Greeter(string name)
+        {
+            this.name = name;
+        }
+
+        public void Greet()
+        {
+            Console.WriteLine("Greeter started for " + name);
         }
     }
 }

@@ -237,14 +237,23 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                CheckField(fieldName);
+                FieldType(fieldName);
                 object value;
                 values.TryGetValue(fieldName, out value);
                 return value;
             }
+            // A Boolean field holds a bool and a DateTime field a DateTime, whatever they are set with
             set
             {
-                CheckField(fieldName);
+                string type = FieldType(fieldName);
+                if (value != null && type == "Boolean")
+                {
+                    value = Convert.ToBoolean(value);
+                }
+                else if (value != null && type == "DateTime")
+                {
+                    value = Convert.ToDateTime(value);
+                }
                 values[fieldName] = value;
             }
         }
@@ -272,12 +281,14 @@ namespace Microsoft.SharePoint
             list.items.Remove(this);
         }
 
-        private void CheckField(string fieldName)
+        private string FieldType(string fieldName)
         {
-            if (!list.Fields.ContainsKey(fieldName))
+            string type;
+            if (!list.Fields.TryGetValue(fieldName, out type))
             {
                 throw new ArgumentException("Value does not fall within the expected range.", fieldName);
             }
+            return type;
         }
     }
 
