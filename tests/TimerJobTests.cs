@@ -55,10 +55,11 @@ namespace Tests
             Assert.Equal(false, Item(site, "Missing")["RunAtNextOpportunity"]);
         }
 
-        // A site with the feature activated and the given entries, after one tick of the timer service
+        // A site collection after the web application's first, with the feature activated and the given
+        // entries, after one tick of the timer service
         private static SPSite Run(params Dictionary<string, object>[] entries)
         {
-            SPSite site = Program.CreateSite();
+            SPSite site = Program.CreateSite().WebApplication.Sites.Add();
             Program.Activate(site);
             Program.AddEntries(site, JsonSerializer.Serialize(entries));
             Program.RunJobs(site.WebApplication);

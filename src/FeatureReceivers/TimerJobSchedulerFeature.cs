@@ -48,6 +48,7 @@ namespace TalsaLio.FeatureReceivers {
 
                 DeleteJob(properties);
                 TimerJobScheduler scheduler = new TimerJobScheduler(TimerJobName, Site.WebApplication);
+                scheduler.Properties["SiteId"] = Site.ID;
                 SPMinuteSchedule schedule = new SPMinuteSchedule();
                 schedule.BeginSecond = 0;
                 schedule.EndSecond = 59;

@@ -32,7 +32,7 @@ namespace TalsaLio.Utilities
             try
             {
                 SPWebApplication webApplication = (SPWebApplication)this.Parent;
-                Site = webApplication.Sites[0];
+                Site = webApplication.Sites[(Guid)this.Properties["SiteId"]];
                 Web = Site.RootWeb;
 
                 RunScheduleJobs();

@@ -1,7 +1,9 @@
 // Stand-in for SharePoint's Microsoft.SharePoint.Administration: a web application in memory
 // that holds site collections and timer job definitions; no timer service runs them.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
@@ -44,6 +46,11 @@ namespace Microsoft.SharePoint.Administration
             get { return sites[index]; }
         }
 
+        public SPSite this[Guid id]
+        {
+            get { return sites.Single(s => s.ID == id); }
+        }
+
         public SPSite Add()
         {
             SPSite site = new SPSite(webApplication);
@@ -64,15 +71,20 @@ namespace Microsoft.SharePoint.Administration
     // The stand-in keeps jobs on web applications only
     public class SPJobDefinition
     {
-        public SPJobDefinition() { }
+        public SPJobDefinition()
+        {
+            Properties = new Hashtable();
+        }
 
         public SPJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType)
+            : this()
         {
             Name = name;
             Parent = service;
         }
 
         public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
+            : this()
         {
             Name = name;
             Parent = webApplication;
@@ -82,6 +94,7 @@ namespace Microsoft.SharePoint.Administration
         public string Title { get; set; }
         public object Parent { get; private set; }
         public SPSchedule Schedule { get; set; }
+        public Hashtable Properties { get; private set; }
 
         // Registers the job, once, with the web application it was made for
         public void Update()

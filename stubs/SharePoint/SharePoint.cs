@@ -34,10 +34,12 @@ namespace Microsoft.SharePoint
     {
         internal SPSite(SPWebApplication webApplication)
         {
+            ID = Guid.NewGuid();
             WebApplication = webApplication;
             RootWeb = new SPWeb();
         }
 
+        public Guid ID { get; private set; }
         public SPWebApplication WebApplication { get; private set; }
         public SPWeb RootWeb { get; private set; }
 
