@@ -43,10 +43,12 @@ namespace Tests
         public void OnlyEnabledEntriesDueTodayAndThisHourRunAndEachOnlyOnceAnHour()
         {
             DateTime thisHour = DateTime.Today.AddHours(DateTime.Now.Hour);
-            SPSite site = Run(Entry("Due"), Entry("RunThisHour", lastRun: thisHour.ToString()), Entry("Disabled", status: "Disabled", next: true),
+            SPSite site = Run(Entry("NoStatus", status: null, next: true),
+                Entry("Due"), Entry("RunThisHour", lastRun: thisHour.ToString()), Entry("Disabled", status: "Disabled", next: true),
                 Entry("OtherDay", dayOffset: 1), Entry("OtherHour", hourOffset: 1), Entry("Missing", next: true, className: "Tests.Missing"));
 
             Assert.True(SpinWait.SpinUntil(() => Recorder.Runs.Contains("Due,2"), 5000));
+            Assert.Null(Item(site, "NoStatus")["LastRunDateTime"]);
             Assert.Equal(thisHour, Item(site, "RunThisHour")["LastRunDateTime"]);
             Assert.Null(Item(site, "Disabled")["LastRunDateTime"]);
             Assert.Null(Item(site, "OtherDay")["LastRunDateTime"]);
@@ -78,6 +80,10 @@ namespace Tests
                 { "Assembly", "Tests" }, { "Class", className }, { "Method", "Run" },
                 { "ConstructorParameter1", title }, { "ConstructorParameter2", "2" }
             };
+            if (status == null)
+            {
+                entry.Remove("Status");
+            }
             if (lastRun != null)
             {
                 entry.Add("LastRunDateTime", lastRun);

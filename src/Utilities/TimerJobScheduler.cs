@@ -73,7 +73,7 @@ namespace TalsaLio.Utilities
                 DayMatched = false;
                 HourMatched = false;
 
-                if (item["Status"].ToString().ToLower() == "enabled")
+                if (item["Status"] != null && item["Status"].ToString().ToLower() == "enabled")
                 {
                     try
                     {
