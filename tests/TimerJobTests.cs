@@ -25,6 +25,12 @@ namespace Tests
         {
             Runs.Enqueue(parameters);
         }
+
+        public void Fail()
+        {
+            Runs.Enqueue(parameters);
+            throw new InvalidOperationException(parameters);
+        }
     }
 
     public class TimerJobTests
@@ -43,11 +49,11 @@ namespace Tests
         public void OnlyEnabledEntriesDueTodayAndThisHourRunAndEachOnlyOnceAnHour()
         {
             DateTime thisHour = DateTime.Today.AddHours(DateTime.Now.Hour);
-            SPSite site = Run(Entry("NoStatus", status: null, next: true),
+            SPSite site = Run(Entry("NoStatus", status: null, next: true), Entry("Fails", next: true, method: "Fail"),
                 Entry("Due"), Entry("RunThisHour", lastRun: thisHour.ToString()), Entry("Disabled", status: "Disabled", next: true),
                 Entry("OtherDay", dayOffset: 1), Entry("OtherHour", hourOffset: 1), Entry("Missing", next: true, className: "Tests.Missing"));
 
-            Assert.True(SpinWait.SpinUntil(() => Recorder.Runs.Contains("Due,2"), 5000));
+            Assert.True(SpinWait.SpinUntil(() => Recorder.Runs.Contains("Due,2") && Recorder.Runs.Contains("Fails,2"), 5000));
             Assert.Null(Item(site, "NoStatus")["LastRunDateTime"]);
             Assert.Equal(thisHour, Item(site, "RunThisHour")["LastRunDateTime"]);
             Assert.Null(Item(site, "Disabled")["LastRunDateTime"]);
@@ -69,7 +75,7 @@ namespace Tests
         }
 
         // An enabled entry of the Recorder, due today at this hour unless told otherwise
-        private static Dictionary<string, object> Entry(string title, string status = "Enabled", bool next = false, int dayOffset = 0, int hourOffset = 0, string className = "Tests.Recorder", string lastRun = null)
+        private static Dictionary<string, object> Entry(string title, string status = "Enabled", bool next = false, int dayOffset = 0, int hourOffset = 0, string className = "Tests.Recorder", string lastRun = null, string method = "Run")
         {
             int hour = (DateTime.Now.Hour + hourOffset) % 24;
             Dictionary<string, object> entry = new Dictionary<string, object>
@@ -77,7 +83,7 @@ namespace Tests
                 { "Title", title }, { "Status", status }, { "RunAtNextOpportunity", next },
                 { "DaysToRun", ";#" + DateTime.Now.AddDays(dayOffset).DayOfWeek + ";#" },
                 { "HoursToRun", ";#" + (hour % 12 == 0 ? 12 : hour % 12) + (hour < 12 ? "am" : "pm") + ";#" },
-                { "Assembly", "Tests" }, { "Class", className }, { "Method", "Run" },
+                { "Assembly", "Tests" }, { "Class", className }, { "Method", method },
                 { "ConstructorParameter1", title }, { "ConstructorParameter2", "2" }
             };
             if (status == null)

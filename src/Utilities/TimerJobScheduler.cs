@@ -361,7 +361,14 @@ namespace TalsaLio.Utilities
 
         public void Invoke()
         {
-            InvokeMethod.Invoke(InvokeClass, null);
+            try
+            {
+                InvokeMethod.Invoke(InvokeClass, null);
+            }
+            catch (Exception ex)
+            {
+
+            }
         }
     }
 }
