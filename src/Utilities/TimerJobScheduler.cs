@@ -19,7 +19,7 @@ namespace TalsaLio.Utilities
         { }
 
         public TimerJobScheduler(string psJobName, SPWebApplication webApplication)
-            : base(psJobName, webApplication, null, SPJobLockType.ContentDatabase)
+            : base(psJobName, webApplication, null, SPJobLockType.Job)
         {
             this.Title = "TimerJobScheduler";
         }
@@ -40,7 +40,7 @@ namespace TalsaLio.Utilities
             }
             catch (Exception ex)
             {
-
+                throw;
             }
             finally
             {
