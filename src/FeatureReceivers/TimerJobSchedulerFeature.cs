@@ -1,13 +1,8 @@
 using System;
-using System.Security.Permissions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.WebControls;
 using System.IO;
-using System.Collections.Generic;
 using TalsaLio.Utilities;
 
 namespace TalsaLio.FeatureReceivers {

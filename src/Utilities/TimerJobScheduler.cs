@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 

@@ -1,5 +1,4 @@
-// Stand-in for SharePoint's Microsoft.SharePoint.Utilities, and a type each for the namespaces
-// Security, Workflow and WebControls, which the feature imports and doesn't use.
+// Stand-in for SharePoint's Microsoft.SharePoint.Utilities.
 using System;
 using System.IO;
 
@@ -13,19 +12,4 @@ namespace Microsoft.SharePoint.Utilities
             return Path.Combine(AppContext.BaseDirectory, subdir.Replace('\\', Path.DirectorySeparatorChar));
         }
     }
-}
-
-namespace Microsoft.SharePoint.Security
-{
-    public sealed class SharePointPermissionAttribute : Attribute { }
-}
-
-namespace Microsoft.SharePoint.Workflow
-{
-    public class SPWorkflow { }
-}
-
-namespace Microsoft.SharePoint.WebControls
-{
-    public class SPControl { }
 }
