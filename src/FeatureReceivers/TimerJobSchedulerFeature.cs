@@ -34,7 +34,7 @@ namespace TalsaLio.FeatureReceivers {
                         RootWeb.Lists["TimerJobSchedule"].Delete();
                     }
 
-                    Guid newListID = RootWeb.Lists.Add("TimerJobSchedule", "This list contains Timer Job Schedules", GetListTemplate("TimerJobSchedule"));
+                    RootWeb.Lists.Add("TimerJobSchedule", "This list contains Timer Job Schedules", GetListTemplate("TimerJobSchedule"));
                 }
                 catch (Exception EE)
                 {
@@ -102,9 +102,7 @@ namespace TalsaLio.FeatureReceivers {
         {
             try
             {
-                SPListTemplateCollection lc = Site.GetCustomListTemplates(RootWeb);
-
-                foreach (SPListTemplate lt in lc){
+                foreach (SPListTemplate lt in Site.GetCustomListTemplates(RootWeb)){
                     if (lt.Name.ToString() == TemplateName){
                         return lt;
                     }

@@ -65,9 +65,7 @@ namespace TalsaLio.Utilities
             string TodayDateHourString = Now.ToString("yyyyMMddHH");
 
             SPList list = Web.Lists["TimerJobSchedule"];
-            SPListItemCollection ic = list.Items;
-
-            foreach (SPListItem item in ic)
+            foreach (SPListItem item in list.Items)
             {
                 DayMatched = false;
                 HourMatched = false;
@@ -100,8 +98,7 @@ namespace TalsaLio.Utilities
                                 {
                                     if (hourOfRun != "")
                                     {
-                                        string Match = Get24HourString(hourOfRun);
-                                        if (Match == Hour)
+                                        if (Get24HourString(hourOfRun) == Hour)
                                         {
                                             HourMatched = true;
                                             break;
@@ -187,8 +184,7 @@ namespace TalsaLio.Utilities
         {
             try
             {
-                System.Reflection.Assembly a = System.Reflection.Assembly.Load(AssemblyName);
-                return a;
+                return System.Reflection.Assembly.Load(AssemblyName);
             }
             catch (Exception ex)
             {
@@ -200,8 +196,7 @@ namespace TalsaLio.Utilities
         {
             try
             {
-                Type ThisJobsClassType = ThisJobsAssembly.GetType(ClassName);
-                return ThisJobsClassType;
+                return ThisJobsAssembly.GetType(ClassName);
             }
             catch (Exception ex)
             {
@@ -213,8 +208,7 @@ namespace TalsaLio.Utilities
         {
             try
             {
-                object ThisJobsClass = ThisJobsClassType.InvokeMember(p, bindingFlags, binder, p_4, parameters);
-                return ThisJobsClass;
+                return ThisJobsClassType.InvokeMember(p, bindingFlags, binder, p_4, parameters);
             }
             catch (Exception ex)
             {
@@ -226,8 +220,7 @@ namespace TalsaLio.Utilities
         {
             try
             {
-                System.Reflection.MethodInfo mi = ThisJobsClassType.GetMethod(p);
-                return mi;
+                return ThisJobsClassType.GetMethod(p);
             }
             catch (Exception ex)
             {
