@@ -36,7 +36,7 @@ namespace TalsaLio.FeatureReceivers {
 
                     RootWeb.Lists.Add("TimerJobSchedule", "This list contains Timer Job Schedules", GetListTemplate("TimerJobSchedule"));
                 }
-                catch (Exception EE)
+                catch (Exception ex)
                 {
                     throw new Exception("The TimerJobSchedule list cannot be created. Delete this list then try again to reactivate this feature.");
                 }

@@ -204,11 +204,11 @@ namespace TalsaLio.Utilities
             }
         }
 
-        private object GetClassInstance(Type ThisJobsClassType, string p, System.Reflection.BindingFlags bindingFlags, System.Reflection.Binder binder, object p_4, object[] parameters)
+        private object GetClassInstance(Type ThisJobsClassType, string memberName, System.Reflection.BindingFlags bindingFlags, System.Reflection.Binder binder, object target, object[] parameters)
         {
             try
             {
-                return ThisJobsClassType.InvokeMember(p, bindingFlags, binder, p_4, parameters);
+                return ThisJobsClassType.InvokeMember(memberName, bindingFlags, binder, target, parameters);
             }
             catch (Exception ex)
             {
@@ -216,11 +216,11 @@ namespace TalsaLio.Utilities
             }
         }
 
-        private System.Reflection.MethodInfo GetMethod(Type ThisJobsClassType, string p)
+        private System.Reflection.MethodInfo GetMethod(Type ThisJobsClassType, string MethodName)
         {
             try
             {
-                return ThisJobsClassType.GetMethod(p);
+                return ThisJobsClassType.GetMethod(MethodName);
             }
             catch (Exception ex)
             {
