@@ -162,8 +162,8 @@ namespace TalsaLio.Utilities
                 }
             }
 
-            object ThisJobsClass = GetClassInstance(ThisJobsClassType, "", System.Reflection.BindingFlags.CreateInstance, null, null, constructorParams);
-            if (ThisJobsClass == null)
+            object ThisJobsInstance = GetClassInstance(ThisJobsClassType, "", System.Reflection.BindingFlags.CreateInstance, null, null, constructorParams);
+            if (ThisJobsInstance == null)
             {
                 throw new Exception("TimerJobInstance has Failed at GetClassInstance");
             }
@@ -174,7 +174,7 @@ namespace TalsaLio.Utilities
                 throw new Exception("TimerJobInstance has Failed at GetMethod");
             }
 
-            InvokingMethod invokingMethod = new InvokingMethod(ThisJobsMethod, ThisJobsClass);
+            InvokingMethod invokingMethod = new InvokingMethod(ThisJobsMethod, ThisJobsInstance);
             System.Threading.Thread thJob = new System.Threading.Thread(invokingMethod.Invoke);
             thJob.Name = Item["Title"].ToString();
             thJob.Start();
@@ -343,19 +343,19 @@ namespace TalsaLio.Utilities
     public class InvokingMethod
     {
         System.Reflection.MethodInfo InvokeMethod;
-        object InvokeClass;
+        object InvokeInstance;
 
-        public InvokingMethod(System.Reflection.MethodInfo ThisJobsMethod, object ThisJobsClass)
+        public InvokingMethod(System.Reflection.MethodInfo ThisJobsMethod, object ThisJobsInstance)
         {
             InvokeMethod = ThisJobsMethod;
-            InvokeClass = ThisJobsClass;
+            InvokeInstance = ThisJobsInstance;
         }
 
         public void Invoke()
         {
             try
             {
-                InvokeMethod.Invoke(InvokeClass, null);
+                InvokeMethod.Invoke(InvokeInstance, null);
             }
             catch (Exception ex)
             {
