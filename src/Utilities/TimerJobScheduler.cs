@@ -37,10 +37,6 @@ namespace TalsaLio.Utilities
                 RunScheduleJobs();
 
             }
-            catch (Exception ex)
-            {
-                throw;
-            }
             finally
             {
                 if (Site != null)
